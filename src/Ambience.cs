@@ -346,6 +346,18 @@ namespace EvenMoreMaps
             Safe(() => Plugin.Log.LogInfo(msg()));
         }
 
+        // delayed screenshot, for a moment after something starts
+        public void Shot(float delay, string tag)
+        {
+            StartCoroutine(ShotAfter(delay, tag));
+        }
+
+        IEnumerator ShotAfter(float delay, string tag)
+        {
+            yield return new WaitForSecondsRealtime(delay);
+            Safe(() => TakeScreenshot(tag));
+        }
+
         public void OnSceneLoaded(Scene scene)
         {
             foreach (string s in Plugin.DevDumpScenes.Value.Split(','))

@@ -84,7 +84,7 @@ public class Fireballs : PhaseClock
         col.isTrigger = true;
         col.enabled = false;
         hit.AddComponent<CollisionTag>().bitMask = (TagComparer.Tag)0x100;
-        return hit;
+        return col;
     }
     /// <summary>
     /// `phaseCount` feeds Rand, so cached shots belong to the old phase. Shots match across clients

@@ -53,6 +53,8 @@ namespace EvenMoreMaps
             DontDestroyOnLoad(go);
             go.hideFlags = HideFlags.HideAndDontSave;
             go.AddComponent<DevTools>();
+            // The automatic screenshots and the jump log that DevMode promises.
+            if (DevMode.Value) go.AddComponent<JumpMeter>();
 
             SceneManager.sceneLoaded += OnSceneLoaded;
             new Harmony(Guid).PatchAll();
