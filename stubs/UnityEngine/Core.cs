@@ -140,7 +140,6 @@ namespace UnityEngine
         // that set themselves up when added.
         internal virtual void OnAdded() { }
 
-        public bool CompareTag(string t) { return go.tag == t; }
         public T GetComponent<T>() { return go.GetComponent<T>(); }
         public Component GetComponent(Type type) { return go.GetComponent(type); }
         public T[] GetComponents<T>() { return go.GetComponents<T>(); }
@@ -251,8 +250,6 @@ namespace UnityEngine
             return c;
         }
 
-        public void StopCoroutine(Coroutine c) { if (c != null) c.done = true; }
-        public void StopAllCoroutines() { foreach (var c in coroutines) c.done = true; coroutines.Clear(); }
     }
 
     public class YieldInstruction { }
@@ -285,7 +282,6 @@ namespace UnityEngine
                 waiting = y;
                 yieldedFrame = Time.frameCount;
                 if (y is WaitForSecondsRealtime r) until = Time.realtimeSinceStartup + r.waitTime;
-                else if (y is WaitForSeconds s) until = Time.time + s.seconds;
                 return;
             }
             done = true;
@@ -296,19 +292,12 @@ namespace UnityEngine
             if (waiting is WaitForEndOfFrame) return endOfFrame;
             if (endOfFrame) return false;
             if (waiting is WaitForSecondsRealtime) return Time.realtimeSinceStartup >= until - 1e-5f;
-            if (waiting is WaitForSeconds) return Time.time >= until - 1e-5f;
             if (waiting is Coroutine other) return other.done;
             return Time.frameCount > yieldedFrame;
         }
     }
 
     public sealed class WaitForEndOfFrame : YieldInstruction { }
-
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float seconds;
-        public WaitForSeconds(float seconds) { this.seconds = seconds; }
-    }
 
     public class WaitForSecondsRealtime
     {
@@ -407,12 +396,6 @@ namespace UnityEngine
             return default;
         }
 
-        public bool CompareTag(string t) { return tag == t; }
-
-        public static GameObject Find(string name)
-        {
-            return All.FirstOrDefault(g => !g.destroyed && g.InLoadedScene && g.activeInHierarchy && g.name == name);
-        }
 
         public void SetActive(bool value)
         {
@@ -537,8 +520,6 @@ namespace UnityEngine
         public Transform root { get { var t = this; while (t.parentT != null) t = t.parentT; return t; } }
         public int childCount { get { return children.Count; } }
         public Transform GetChild(int index) { return children[index]; }
-        public int GetSiblingIndex() { return parentT != null ? parentT.children.IndexOf(this) : 0; }
-        public void SetAsLastSibling() { if (parentT != null) { parentT.children.Remove(this); parentT.children.Add(this); } }
 
         public Vector3 localPosition { get { return LocalPos; } set { LocalPos = value; } }
         // What the parent sees as this transform's local position; a RectTransform derives it
@@ -560,13 +541,9 @@ namespace UnityEngine
         }
 
         public Vector3 eulerAngles { get { return rotation.eulerAngles; } set { rotation = Quaternion.Euler(value); } }
-        public Vector3 localEulerAngles { get { return localRot.eulerAngles; } set { localRot = Quaternion.Euler(value); } }
 
         // Scale along the parents' axes, as the engine approximates it under rotation.
         public Vector3 lossyScale { get { return parentT != null ? Vector3.Scale(parentT.lossyScale, localScl) : localScl; } }
-
-        public Vector3 right { get { return rotation * Vector3.right; } }
-        public Vector3 up { get { return rotation * Vector3.up; } }
 
         public Vector3 TransformPoint(Vector3 p)
         {
@@ -581,9 +558,6 @@ namespace UnityEngine
             var v = Quaternion.Inverse(localRot) * (inParent - LocalPos);
             return new Vector3(Div(v.x, localScl.x), Div(v.y, localScl.y), Div(v.z, localScl.z));
         }
-
-        public Vector3 TransformVector(Vector3 v) { return TransformPoint(v) - TransformPoint(Vector3.zero); }
-        public Vector3 TransformDirection(Vector3 v) { return rotation * v; }
 
         static float Div(float a, float b) { return b != 0f ? a / b : 0f; }
 
@@ -640,7 +614,6 @@ namespace UnityEngine
         public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
-        public Vector2 anchoredPosition { get { return anchored; } set { anchored = new Vector3(value.x, value.y, anchored.z); } }
 
         // Under a RectTransform the anchors are fractions of the parent's rect: the rect spans the
         // anchors plus sizeDelta, and the position is anchoredPosition from the anchors' point
@@ -713,7 +686,6 @@ namespace UnityEngine
     public static class Application
     {
         public static bool isFocused { get { return true; } }
-        public static bool isPlaying { get { return true; } }
     }
 
     public static class Resources
