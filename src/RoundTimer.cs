@@ -10,9 +10,10 @@ namespace EvenMoreMaps
         protected float RoundTime;   // this round's own clock, from 0
 
         /// <summary>
-        /// End counts as play, so the clock is not reset when a round moves from Play to End.
+        /// Sudden death and End count as play, so the clock is not reset when a round moves from
+        /// Play into sudden death or to End.
         /// </summary>
-        protected static bool IsPlay(GameControl.GamePhase p) { return p == GameControl.GamePhase.Play || p == GameControl.GamePhase.End; }
+        protected static bool IsPlay(GameControl.GamePhase p) { return p == GameControl.GamePhase.Play || p == GameControl.GamePhase.SuddenDeath || p == GameControl.GamePhase.End; }
 
         protected override void OnPhase(GameControl.GamePhase from, GameControl.GamePhase to)
         {
