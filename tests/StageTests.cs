@@ -152,7 +152,7 @@ namespace EvenMoreMaps.Tests
             SceneManager.Builder = s =>
             {
                 build(s);
-                var masks = GameObject.Find("HideOutsideWorld");
+                var masks = w.Find("HideOutsideWorld");
                 if (masks == null) return;
                 Mask(masks.transform, "Corner", Rect.MinMaxRect(-30, -15, -20, -5));
                 Mask(masks.transform, "Middle", Rect.MinMaxRect(-5, 0, 5, 5));
