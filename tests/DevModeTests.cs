@@ -71,7 +71,7 @@ namespace EvenMoreMaps.Tests
             Key(KeyCode.F8);
             Assert.Contains("Collider overlay on (4 colliders)", w.Log);
             var lines = w.Find("CS_ColliderOverlay").GetComponentsInChildren<LineRenderer>();
-            Color At(float x, float y) => lines.Single(l => Vector3.Distance(l.bounds.center, new Vector3(x, y)) < 0.01f).startColor;
+            Color At(float x, float y) => lines.Single(l => (l.bounds.center - new Vector3(x, y)).magnitude < 0.01f).startColor;
             Assert.Equal(new Color(1f, 0.5f, 0f), At(115f, 0.5f));
             Assert.Equal(Color.red, At(107f, 5.5f));
             Assert.Equal(Color.green, At(112.5f, 4.5f));
