@@ -361,7 +361,7 @@ namespace UnityEngine
     public class RuntimeAnimatorController : Object { }
 
     // Keeps its parameters and nothing more: there are no states or clips to play. A trigger
-    // stays set until ResetTrigger, since no transition consumes it; GetBool reads it too.
+    // stays set until ResetTrigger, since no transition consumes it.
     // The tables are replaced rather than edited, so a copy made by Instantiate keeps its own.
     public class Animator : Behaviour
     {
@@ -370,7 +370,6 @@ namespace UnityEngine
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
 
         public void SetBool(string name, bool value) => Set(name, value);
-        public bool GetBool(string name) => bools.TryGetValue(name, out bool v) && v;
         public void SetTrigger(string name) => Set(name, true);
         public void ResetTrigger(string name) => Set(name, false);
 

@@ -33,8 +33,6 @@ public static class AkSoundEngine
     public static readonly Dictionary<string, string> States = new Dictionary<string, string>();
     /// Output bus volume per emitter id (GetAkGameObjectID), as last set towards any listener.
     public static readonly Dictionary<ulong, float> Volumes = new Dictionary<ulong, float>();
-    /// Whether posts, stops and state changes are printed to Console.Out.
-    public static bool Print = true;
 
     /// Wwise's "no game object".
     public const ulong InvalidGameObjectId = ulong.MaxValue;
@@ -127,7 +125,7 @@ public static class AkSoundEngine
 
     static void Say(string line)
     {
-        if (Print) Console.Out.WriteLine("[Wwise] " + line);
+        Console.Out.WriteLine("[Wwise] " + line);
     }
 }
 
