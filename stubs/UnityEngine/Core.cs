@@ -108,7 +108,6 @@ namespace UnityEngine
         static GameObject RootOf(Object o) { return o is Component c ? c.gameObject : o as GameObject; }
 
         public static T FindObjectOfType<T>() where T : Object { return FindObjectsOfType<T>().FirstOrDefault(); }
-        public static Object FindObjectOfType(Type type) { return FindObjectsOfType(type).FirstOrDefault(); }
 
         // Active objects in loaded scenes (and DontDestroyOnLoad) only; prefabs and inactive
         // objects are for Resources.FindObjectsOfTypeAll.
@@ -141,7 +140,6 @@ namespace UnityEngine
         internal virtual void OnAdded() { }
 
         public T GetComponent<T>() { return go.GetComponent<T>(); }
-        public Component GetComponent(Type type) { return go.GetComponent(type); }
         public T[] GetComponents<T>() { return go.GetComponents<T>(); }
         public T GetComponentInChildren<T>(bool includeInactive = false) { return go.GetComponentInChildren<T>(includeInactive); }
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) { return go.GetComponentsInChildren<T>(includeInactive); }
@@ -234,8 +232,6 @@ namespace UnityEngine
             coroutines.Clear();
             if (awoken) Call("OnDestroy");
         }
-
-        internal override Object CloneAsset() { throw new InvalidOperationException(); }
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {
@@ -367,7 +363,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() { foreach (var c in components) if (!c.destroyed && c is T t) return t; return default; }
-        public Component GetComponent(Type type) { foreach (var c in components) if (!c.destroyed && type.IsInstanceOfType(c)) return c; return null; }
         public T[] GetComponents<T>() { return components.Where(c => !c.destroyed).OfType<T>().ToArray(); }
 
         public T GetComponentInChildren<T>(bool includeInactive = false) { return GetComponentsInChildren<T>(includeInactive).FirstOrDefault(); }
@@ -550,7 +545,6 @@ namespace UnityEngine
             var local = LocalPos + localRot * Vector3.Scale(localScl, p);
             return parentT != null ? parentT.TransformPoint(local) : local;
         }
-        public Vector3 TransformPoint(float x, float y, float z) { return TransformPoint(new Vector3(x, y, z)); }
 
         public Vector3 InverseTransformPoint(Vector3 p)
         {
