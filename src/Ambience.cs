@@ -204,7 +204,7 @@ namespace EvenMoreMaps
                 }
                 case "scroll":
                     transform.localPosition = basePos + new Vector3(
-                        Mathf.Repeat(Time.time * param, tileW), 0f, 0f);
+                        Mathf.Repeat(Time.time * (param != 0f ? param : 0.5f), tileW), 0f, 0f);
                     break;
                 case "ember":
                 {
@@ -331,6 +331,7 @@ namespace EvenMoreMaps
         string lastStageFile;
         System.DateTime lastStageWrite;
         GameObject overlay;
+        Material overlayMat;
 
         void Awake() { Instance = this; }
 
@@ -508,7 +509,8 @@ namespace EvenMoreMaps
         {
             if (overlay != null) { Destroy(overlay); overlay = null; return; }
             overlay = new GameObject("CS_ColliderOverlay");
-            var mat = new Material(Shader.Find("Sprites/Default"));
+            // One material serves every overlay, so toggling or reloading doesn't leak a new one each time.
+            var mat = overlayMat != null ? overlayMat : (overlayMat = new Material(Shader.Find("Sprites/Default")));
             int shown = 0;
             // the registry of tagged colliders, rather than every collider
             // in the scene, which draws far too much

@@ -45,7 +45,8 @@ namespace EvenMoreMaps
             if (f == null || f.raycastStartAnchor == null || f.raycastEndAnchor == null) return false;
             // The 0.05 margin reaches slightly past the character's own feet rays, so a player
             // resting on the belt still registers.
-            float back = f.raycastLength * Modifiers.GetInstance().CharacterRelativeScale + 0.05f;
+            Modifiers m = Modifiers.GetInstance();
+            float back = f.raycastLength * (m != null ? m.CharacterRelativeScale : 1f) + 0.05f;
             const int rays = 3;
             // The global trigger flag is saved and restored in finally, so the override never
             // leaks into other raycasts, even on an early return.
@@ -90,7 +91,7 @@ namespace EvenMoreMaps
             // Only the sign is kept, so any positive value reads as right and any negative one as
             // left; a missing or zero direction gives 0 and the belt drags nothing.
             v.direction = Mathf.Sign(MiniJson.F(c, "direction", 0f));
-            v.rollers = StageFx.Art(MiniJson.S(c, "rollers")).Select(g => g.transform).ToArray();
+            v.rollers = MiniJson.SA(c, "rollers").SelectMany(StageFx.Art).Select(g => g.transform).ToArray();
             // The 0.05 floor keeps a missing or zero radius from dividing by zero in Update.
             v.rollerRadius = Mathf.Max(0.05f, MiniJson.F(c, "rollerRadius", 0f));
         }

@@ -124,6 +124,8 @@ namespace EvenMoreMaps
                 if (dv == null) continue;
                 Dictionary<string, object> sub = new Dictionary<string, object>(dv);
                 Dictionary<string, object> gv = MiniJson.O(g, kv.Key);
+                // A given value that is not an object, such as null, stays as given.
+                if (gv == null && g.ContainsKey(kv.Key)) continue;
                 if (gv != null) foreach (KeyValuePair<string, object> x in gv) sub[x.Key] = x.Value;
                 o[kv.Key] = sub;
             }

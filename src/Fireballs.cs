@@ -250,7 +250,7 @@ public class Fireballs : PhaseClock
         Physics2D.queriesHitTriggers = false;
         try
         {
-            var hit = Physics2D.CircleCast(from, radius * BurstTime, d / len, len, queryMask);
+            var hit = Physics2D.CircleCast(from, radius, d / len, len, queryMask);
             return hit.collider != null ? (Vector2?)hit.point : null;
         }
         finally { Physics2D.queriesHitTriggers = restore; }

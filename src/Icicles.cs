@@ -129,8 +129,8 @@ namespace EvenMoreMaps
             int n = icicles.Length;
             if (n == 0) return -1;
             int pick = Hash(k) % n;
-            // The raw pick moves on by one when it equals the previous cycle's raw pick.
-            if (n > 1 && k > 0 && pick == Hash(k - 1) % n)
+            // The raw pick moves on by one when it equals the previous cycle's pick.
+            if (n > 1 && k > 0 && pick == Pick(k - 1))
             {
                 pick = (pick + 1) % n;
             }

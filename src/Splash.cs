@@ -130,7 +130,7 @@ namespace EvenMoreMaps
             pond.x1 = MiniJson.F(d, "x1", 0f) + data.origin[0];
             pond.frames = frames;
             pond.fps = Mathf.Max(1f, MiniJson.F(d, "fps", 0f));
-            pond.scale = MiniJson.F(d, "scale", 0f);
+            pond.scale = MiniJson.F(d, "scale", 1f);
             float[] tc = MiniJson.FA(d, "color");
             pond.tint = (tc != null && tc.Length >= 3) ? StageBuilder.ToColor(tc) : Color.white;
             pond.sound = MiniJson.S(d, "sound");

@@ -160,7 +160,7 @@ namespace EvenMoreMaps.Tests
         [Fact]
         public void Conveyors_DragAGroundedPlayerOnTheBeltAlongIt_AndTurnTheRollers()
         {
-            using var w = Level("{ \"conveyors\": [ { \"collider\": \"belt\", \"speed\": 3, \"direction\": -1, \"rollers\": \"roller\","
+            using var w = Level("{ \"conveyors\": [ { \"collider\": \"belt\", \"speed\": 3, \"direction\": -1, \"rollers\": [\"roller\"],"
                 + " \"rollerRadius\": 0.5 } ] }", ", { \"id\": \"belt\", \"rect\": [5, 3, 10, 4] }", Art("roller", 5, 3));
             float z0 = ArtOf("roller").transform.eulerAngles.z;
             Assert.True(GameHost.PutPlayer(1, 107f, 4f));
@@ -214,7 +214,7 @@ namespace EvenMoreMaps.Tests
         }
 
         internal const string SplashFx = "{ \"splash\": { \"collider\": \"pool\", \"surface\": 3, \"x0\": 22, \"x1\": 28,"
-            + " \"frames\": [\"s1.png\", \"s2.png\"], \"ppu\": 64, \"fps\": 10, \"scale\": 1, \"sound\": \"plop\", \"drown\": true } }";
+            + " \"frames\": [\"s1.png\", \"s2.png\"], \"ppu\": 64, \"fps\": 10, \"sound\": \"plop\", \"drown\": true } }";
         internal const string Pool = ", { \"id\": \"pool\", \"rect\": [22, 1, 28, 3], \"trigger\": true }";
 
         [Fact]
@@ -228,6 +228,8 @@ namespace EvenMoreMaps.Tests
             w.Run(0.1f);
             var splash = Fx(w, "Fx/Splash_pool/splash");
             Assert.Equal(new Vector3(125f, 3f, 0f), splash.transform.position);
+            // Without a scale the splash keeps its size, mirrored or not.
+            Assert.Equal((1f, 1f), (Mathf.Abs(splash.transform.localScale.x), splash.transform.localScale.y));
             Assert.True(splash.GetComponent<SpriteRenderer>().enabled);
             Assert.Equal(new[] { "plop" }, Sounds("splash"));
             w.Run(0.3f);
